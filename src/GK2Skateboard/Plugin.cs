@@ -39,8 +39,8 @@ namespace GK2Skateboard
             DebugLog      = Config.Bind("Debug", "VerboseLog", false, "Log speeds and renderer setup.");
 
             Harmony h = new Harmony(Guid);
-            h.PatchAll(typeof(BodyPatches));
-            h.PatchAll(typeof(ViewPatches));
+            h.CreateClassProcessor(typeof(BodyPatches)).Patch();
+            h.CreateClassProcessor(typeof(ViewPatches)).Patch();
 
             var go = new GameObject("GK2Skateboard.Runner");
             go.hideFlags = HideFlags.HideAndDontSave;
