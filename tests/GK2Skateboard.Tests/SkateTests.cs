@@ -55,7 +55,7 @@ namespace GK2Skateboard.Tests
         static void Pad(ushort buttons, byte rightTrigger = 0)
         {
             XPadSet(buttons, 0, rightTrigger);
-            Engine.Frame(1f / 60f);
+            Run(0.1f);   // held: counts once
             XPadSet(0, 0, 0);
             Engine.Frame(1f / 60f);
         }
@@ -162,9 +162,12 @@ namespace GK2Skateboard.Tests
             Body.PhysicsConfig.WalkingSpeed = 9f;   // implausible
             Run(1f, 1f, 0f);
             Assert.Equal(3f * 2.5f, Top, 3);
-            Body.PhysicsConfig.WalkingSpeed = 2.4f;   // close: blended in slowly
-            Run(0.1f);
-            Run(1f, 1f, 0f);
+            Press(KeyCode.K);
+            Press(KeyCode.K);
+            Body.PhysicsConfig.WalkingSpeed = 2.4f;   // close
+            Run(1.5f, 1f, 0f);   // within 2 s of hopping off: not taken
+            Assert.Equal(3f * 2.5f, Top, 3);
+            Run(1f, 1f, 0f);   // then blended in slowly
             Assert.InRange(Top, 2.4f * 2.5f + 0.2f, 3f * 2.5f - 0.2f);
         }
 
