@@ -119,7 +119,7 @@ namespace GK2Skateboard
 
             // Without a MoveByDirection call in this step, the board's
             // velocity is dropped.
-            if (!(Time.fixedTime - LastMoveCallTime <= dt * 1.5f))
+            if (Time.fixedTime - LastMoveCallTime > dt * 1.5f)
             {
                 resultScreen = Vector3.zero;
                 return;
@@ -161,7 +161,7 @@ namespace GK2Skateboard
             var wv = rb.linearVelocity;
             var gn = -body.GravityNormalized;
             Vector3 snapY = wv - Vector3.ProjectOnPlane(wv, gn);
-            rb.linearVelocity = (snapY + Vector3.ProjectOnPlane(ToWorld(resultScreen), gn)) * 1.0f;
+            rb.linearVelocity = snapY + Vector3.ProjectOnPlane(ToWorld(resultScreen), gn);
         }
     }
 
@@ -195,8 +195,7 @@ namespace GK2Skateboard
                 Vector3 gravity = __instance.GravityNormalized;
                 var fixUp = Quaternion.FromToRotation(Physics.gravity.normalized, Vector3.ProjectOnPlane(gravity, Vector3.right));
                 var fixFront = Quaternion.FromToRotation(Physics.gravity.normalized, Vector3.ProjectOnPlane(gravity, Vector3.back));
-                var screen = fixUp * fixFront * new Vector3(direction.x, 0f, direction.y).normalized;
-                Skate.InputScreen = screen;
+                Skate.InputScreen = fixUp * fixFront * new Vector3(direction.x, 0f, direction.y).normalized;
                 __instance.PlayerView.UpdateAnimationDirection((Vector2)GetFacingDirectionM.Invoke(__instance, new object[] { direction }));
             }
             else Skate.InputScreen = Vector3.zero;
